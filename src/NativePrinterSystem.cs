@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace KitchenPrinterCopier {
     public sealed class NativePrinterSystem : INetworkPrinterSystem, IPrinterSystem {
-        internal const uint BehaviorMask = 0x00009983;
+        internal const uint BehaviorMask = 0x00009B83;
         internal static void ThrowLast(String action) { throw new Win32Exception(Marshal.GetLastWin32Error(), action + ": " + new Win32Exception(Marshal.GetLastWin32Error()).Message); }
         static void Check(UInt32 code, String action) { if (code != 0) { throw new Win32Exception((Int32)code, action + ": " + new Win32Exception((Int32)code).Message); } }
         static PrinterSummary Summary(Winspool.Info2 p) {
