@@ -44,8 +44,8 @@ namespace KitchenPrinterCopier.Tests
             {
                 PrinterSnapshot copy = system.Read(name);
                 // The seed's KP-1 has "Print spooled documents first" (0x200) among its attributes.
-                Assert.Equal(new object[] { source.Printer.Driver, source.Printer.Port, source.Comment, source.Location, source.Priority, source.Printer.Attributes, name },
-                    new object[] { copy.Printer.Driver, copy.Printer.Port, copy.Comment, copy.Location, copy.Priority, copy.Printer.Attributes, copy.Printer.ShareName });
+                Assert.Equal(new object[] { source.Printer.Driver, source.Printer.Port, source.Comment, source.Location, source.Priority, source.Printer.Attributes, name, true, true },
+                    new object[] { copy.Printer.Driver, copy.Printer.Port, copy.Comment, copy.Location, copy.Priority, copy.Printer.Attributes, copy.Printer.ShareName, copy.Printer.Shared, copy.Printer.Published });
                 Assert.Equal(source.GlobalDefaults.Skip(64), copy.GlobalDefaults.Skip(64));
                 Assert.Equal(source.UserDefaults.Skip(64), copy.UserDefaults.Skip(64));
                 Assert.Equal(source.Permissions, copy.Permissions);
