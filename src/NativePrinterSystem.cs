@@ -518,7 +518,7 @@ namespace KitchenPrinterCopier {
 
         public void AddTcpPort(String name, TcpPortSettings settings) {
             TcpMonitor.PortData data = TcpMonitor.ToNative(name, settings);
-            using (PrinterHandle xcv = new PrinterHandle(",XcvMonitor Standard TCP/IP Port", 0x00000001)) using (Buffer input = new Buffer(new Byte[Marshal.SizeOf(typeof(TcpMonitor.PortData))])) { Marshal.StructureToPtr(data, input.Pointer, false); TcpMonitor.Command(xcv.Value, "AddPort", input, null); }
+            using (PrinterHandle xcv = new PrinterHandle(",XcvMonitor " + TcpMonitor.Name, 0x00000001)) using (Buffer input = new Buffer(new Byte[Marshal.SizeOf(typeof(TcpMonitor.PortData))])) { Marshal.StructureToPtr(data, input.Pointer, false); TcpMonitor.Command(xcv.Value, "AddPort", input, null); }
         }
 
         public void RemoveUnusedTcpPort(String name) {
@@ -527,7 +527,7 @@ namespace KitchenPrinterCopier {
             // printer names it, compared ignoring case.
             if (ListPrinters().Any(p => (p.Port ?? "").Split(',').Any(port => String.Equals(port.Trim(), name, StringComparison.OrdinalIgnoreCase)))) throw new InvalidOperationException("Kept " + name + " because a printer still uses it.");
             TcpMonitor.DeleteData deletion = new TcpMonitor.DeleteData { Name = name, Version = 1, Reserved = new Byte[98] };
-            using (PrinterHandle xcv = new PrinterHandle(",XcvMonitor Standard TCP/IP Port", 0x00000001)) using (Buffer input = new Buffer(new Byte[Marshal.SizeOf(typeof(TcpMonitor.DeleteData))])) { Marshal.StructureToPtr(deletion, input.Pointer, false); TcpMonitor.Command(xcv.Value, "DeletePort", input, null); }
+            using (PrinterHandle xcv = new PrinterHandle(",XcvMonitor " + TcpMonitor.Name, 0x00000001)) using (Buffer input = new Buffer(new Byte[Marshal.SizeOf(typeof(TcpMonitor.DeleteData))])) { Marshal.StructureToPtr(deletion, input.Pointer, false); TcpMonitor.Command(xcv.Value, "DeletePort", input, null); }
         }
 
         public List<String> ListDrivers() {
@@ -546,7 +546,7 @@ namespace KitchenPrinterCopier {
         }
 
         public void EnsureGenericDriver() {
-            if (ListDrivers().Contains("Generic / Text Only", StringComparer.OrdinalIgnoreCase)) return;
+            if (ListDrivers().Contains(NetworkPlan.GenericDriverName, StringComparer.OrdinalIgnoreCase)) return;
             const String script = "try { Import-Module PrintManagement -ErrorAction Stop; Add-PrinterDriver -Name 'Generic / Text Only' -ErrorAction Stop; exit 0 } catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }";
             String powerShell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell\\v1.0\\powershell.exe");
             ProcessStartInfo start = new ProcessStartInfo(powerShell, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script))) {
@@ -561,7 +561,7 @@ namespace KitchenPrinterCopier {
             }
             // The driver list is read again after installing, because a zero exit code alone does
             // not prove the driver is present.
-            if (!ListDrivers().Contains("Generic / Text Only", StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Generic / Text Only is not available. Install it through Add Printer, then retry.");
+            if (!ListDrivers().Contains(NetworkPlan.GenericDriverName, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Generic / Text Only is not available. Install it through Add Printer, then retry.");
         }
     }
 }
