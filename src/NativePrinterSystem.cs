@@ -95,8 +95,8 @@ namespace KitchenPrinterCopier {
             // A DEVMODE's fixed part must hold at least 72 bytes; the UInt16 size at offset 68
             // (dmSize) and the driver-private size at offset 70 (dmDriverExtra) give the full
             // length. For example, dmSize 220 plus extra 1000 means 1220 bytes are copied.
-            Int32 mainSize = (Int32)(UInt16)Marshal.ReadInt16(pointer, 68);
-            Int32 extra = (Int32)(UInt16)Marshal.ReadInt16(pointer, 70);
+            Int32 mainSize = (UInt16)Marshal.ReadInt16(pointer, 68);
+            Int32 extra = (UInt16)Marshal.ReadInt16(pointer, 70);
             // The combined length is checked against the buffer as well, so a driver-private tail
             // that runs past the returned data throws instead of being copied.
             if (mainSize < 72 || !owner.Contains(pointer, mainSize + extra)) throw new InvalidOperationException("Incomplete driver settings returned by Windows.");
@@ -179,7 +179,7 @@ namespace KitchenPrinterCopier {
                         // The key is the ACE flags plus the SID. Duplicate entries for the same
                         // key within a run are combined by OR-ing their masks; for example, masks
                         // 0x8 and 0x20 become 00000028.
-                        String key = ((Int32)(Byte)peer.AceFlags) + ":" + peer.SecurityIdentifier.Value;
+                        String key = (Byte)peer.AceFlags + ":" + peer.SecurityIdentifier.Value;
                         Int32 current; masks.TryGetValue(key, out current);
                         masks[key] = current | peer.AccessMask;
                         i++;
