@@ -1,12 +1,13 @@
 using System;
 using System.Linq;
 using Xunit;
+using static KitchenPrinterCopier.Tests.NamesTests;
 
 namespace KitchenPrinterCopier.Tests
 {
     public class NamesTests
     {
-        static void Rejects(string messageStart, Action call)
+        internal static void Rejects(string messageStart, Action call)
         {
             Assert.StartsWith(messageStart, Assert.ThrowsAny<ArgumentException>(call).Message);
         }
@@ -69,11 +70,6 @@ namespace KitchenPrinterCopier.Tests
 
     public class PortRulesTests
     {
-        static void Rejects(string messageStart, Action call)
-        {
-            Assert.StartsWith(messageStart, Assert.ThrowsAny<Exception>(call).Message);
-        }
-
         [Fact]
         public void PlanPortsMakesUniqueLegalNames()
         {
@@ -118,10 +114,10 @@ namespace KitchenPrinterCopier.Tests
             Rejects("Enter the printer IP", () => new NetworkPlan { Settings = new TcpPortSettings() }.Validate(0, new string[0]));
             NetworkPlan plan = new NetworkPlan { Settings = new TcpPortSettings { Host = "kitchen" }, Ports = { "KP-2_TCP", "KP-3_TCP" } };
             Rejects("The port preview is incomplete", () => plan.Validate(3, new string[0]));
-            Rejects("Port KP-3_TCP is already in use", () => plan.Validate(2, new[] { "kp-3_tcp" }));
+            Assert.StartsWith("Port KP-3_TCP is already in use", Assert.Throws<InvalidOperationException>(() => plan.Validate(2, new[] { "kp-3_tcp" })).Message);
             plan.Validate(2, new[] { "LPT1:" });
             plan.Ports[1] = "KP-2_TCP";
-            Rejects("Port KP-2_TCP is already in use", () => plan.Validate(2, new string[0]));
+            Assert.StartsWith("Port KP-2_TCP is already in use", Assert.Throws<InvalidOperationException>(() => plan.Validate(2, new string[0])).Message);
             plan.Ports[1] = "KP/3";
             Rejects("Use a TCP/IP port name", () => plan.Validate(2, new string[0]));
         }

@@ -22,10 +22,11 @@ namespace KitchenPrinterCopier.Tests
         [Fact]
         public void LoadingReadsTheSeedQueuesSharesAndPorts()
         {
-            List<string> names = system.ListPrinters().Select(p => p.Name).ToList();
+            List<PrinterSummary> printers = system.ListPrinters();
+            List<string> names = printers.Select(p => p.Name).ToList();
             Assert.Equal(names.OrderBy(n => n, StringComparer.OrdinalIgnoreCase), names);
             Assert.Subset(new HashSet<string>(names), new HashSet<string> { "KP-1", "Office Laser", @"\\kitchen-server\Expo" });
-            PrinterSummary source = system.ListPrinters().Single(p => p.Name == "KP-1");
+            PrinterSummary source = printers.Single(p => p.Name == "KP-1");
             Assert.Equal(new object[] { "Kitchen Thermal 80", "IP_kitchen-pass", "KP-1", true, true }, new object[] { source.Driver, source.Port, source.ShareName, source.Shared, source.Published });
             Assert.Subset(new HashSet<string>(system.ListShares()), new HashSet<string> { "Scans", "KP-1" });
             Assert.Subset(new HashSet<string>(system.ListPorts()), new HashSet<string> { "LPT1:", "IP_kitchen-pass" });
