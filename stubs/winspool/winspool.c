@@ -136,6 +136,15 @@ static uint8_t *build_security(const char *aces) {
     return sd;
 }
 
+/* A queue with the defaults of a new one: winprint, RAW, the driver's DEVMODE and DEFAULT_SECURITY. */
+static Queue *new_queue(const WCHAR *name) {
+    Queue *q = calloc(1, sizeof *q);
+    q->name = wdup(name); q->processor = wdup(u"winprint"); q->datatype = wdup(u"RAW");
+    q->devmode = new_devmode(name, 0, 1, 1); q->security = build_security(DEFAULT_SECURITY);
+    append(&queues, q);
+    return q;
+}
+
 /* Answers go into the caller's buffer: an array of fixed structs, then the strings and blocks
  * they point to. A pass without a buffer only counts the bytes. */
 typedef struct { uint8_t *buffer; DWORD used; } Pack;
@@ -289,12 +298,8 @@ Handle *AddPrinterW(const WCHAR *server, DWORD level, const PRINTER_INFO_2 *info
     if (!find_name(drivers, info->pDriverName)) { errno = UNKNOWN_DRIVER; return NULL; }
     if (!ports_exist(info->pPortName)) { errno = UNKNOWN_PORT; return NULL; }
     if (info->pSecurityDescriptor && !IsValidSecurityDescriptor(info->pSecurityDescriptor)) { errno = BAD_SECURITY; return NULL; }
-    Queue *q = calloc(1, sizeof *q);
-    q->name = wdup(info->pPrinterName);
+    Queue *q = new_queue(info->pPrinterName);
     set_fields(q, info);
-    if (!q->devmode) q->devmode = new_devmode(q->name, 0, 1, 1);
-    if (!q->security) q->security = build_security(DEFAULT_SECURITY);
-    append(&queues, q);
     OpenPrinterW(q->name, &handle, NULL);
     return handle;
 }
@@ -542,12 +547,7 @@ __attribute__((constructor)) static void load_seed(void) {
             if (!strcmp(text, "driver")) append(&drivers, new_name(name));
             else if (!strcmp(text, "share")) append(&shares, new_name(name));
             else if (!strcmp(text, "port")) p = add_port(name);
-            else if (!strcmp(text, "printer")) {
-                q = calloc(1, sizeof *q);
-                q->name = wdup(name); q->processor = wdup(u"winprint"); q->datatype = wdup(u"RAW");
-                q->devmode = new_devmode(name, 0, 1, 1); q->security = build_security(DEFAULT_SECURITY);
-                append(&queues, q);
-            }
+            else if (!strcmp(text, "printer")) q = new_queue(name);
             free(name);
         } else if (text != line && (split = strchr(text, '='))) {
             *split++ = 0;
